@@ -547,7 +547,7 @@ internal sealed class OverlayTrayApp : ApplicationContext
                 if (fi.Length == _l4d2LogOffset) return;
 
                 string newText = "";
-                await using (var fs = new FileStream(_l4d2LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var fs = new FileStream(_l4d2LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.Seek(_l4d2LogOffset, SeekOrigin.Begin);
                     using var sr = new StreamReader(fs, Encoding.UTF8, true);
