@@ -13,6 +13,12 @@ internal sealed class Tray : IDisposable
     public readonly string Root = Path.Combine(Path.GetTempPath(), "selreto-" + Guid.NewGuid().ToString("N"));
     public OverlayTrayApp App = null!;
 
+    static Tray()
+    {
+        // Toasts block the pool thread that shows them; Mono adds pool threads slowly.
+        ThreadPool.SetMinThreads(16, 16);
+    }
+
     public Tray(string server = "http://127.0.0.1:9", string? username = "bob")
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
@@ -66,7 +72,7 @@ internal sealed class Tray : IDisposable
     public static Form AwaitToast()
     {
         Form? toast = null;
-        for (int i = 0; i < 100 && toast == null; i++)
+        for (int i = 0; i < 200 && toast == null; i++)
         {
             Thread.Sleep(100);
             toast = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "ToastForm");
