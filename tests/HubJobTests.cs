@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using System.IO.MemoryMappedFiles;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using Microsoft.Win32;
 using OverlayHub;
 
@@ -109,7 +108,6 @@ public class HubJobTests : IDisposable
         string cs2Cfg = Path.Combine(Common("Counter-Strike Global Offensive/game/csgo/cfg"), "gamestate_integration_cs2tracker.cfg");
         string cs2Exe = Path.Combine(_steam, "cs2");
         File.Copy("/bin/sleep", cs2Exe);
-        System.Diagnostics.Process.Start("chmod", $"+x {cs2Exe}").WaitForExit();
         using var cs2 = System.Diagnostics.Process.Start(cs2Exe, "60");
         try
         {
