@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using System.Security.Cryptography;
+using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
 
@@ -35,7 +36,8 @@ internal static class SoundEngine
     /// Resolve the on-disk WAV path for a rarity, synthesising it
     /// the first time it's requested. Idempotent: subsequent calls
     /// return immediately when the file already exists and is
-    /// non-empty.
+    /// non-empty. Calls run one at a time, so two chimes of one tier
+    /// never write or read a half-written file.
     /// </summary>
     /// <param name="kind">
     /// One of: <c>common</c>, <c>uncommon</c>, <c>rare</c>,
@@ -47,6 +49,7 @@ internal static class SoundEngine
     /// Destination directory. Created if missing. The WAVs are not
     /// cleaned up, so later calls re-use them.
     /// </param>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static string EnsureWav(string kind, string soundDir)
     {
         Directory.CreateDirectory(soundDir);
