@@ -77,8 +77,8 @@ internal sealed class OverlayTrayApp : ApplicationContext
         }
 
         // Pre-generate sound effects
-        foreach (string db in new[] { "common", "uncommon", "rare", "very", "ultra", "set_complete" })
-            SoundEngine.EnsureWav(db, _soundCacheDir);
+        foreach (string kind in new[] { "common", "uncommon", "rare", "very", "ultra", "set_complete" })
+            SoundEngine.EnsureWav(kind, _soundCacheDir);
 
         _tray = new WinForms.NotifyIcon
         {

@@ -19,18 +19,18 @@ static class Program
         if (!isFirstInstance) return;
 
         string user = "";
-        string vr = "";
+        string pos = "";
         for (int i = 0; i < args.Length; i++)
         {
             // A flag given as the last argument, with no value after it, is ignored and its value
             // stays empty.
             if (args[i] == "--user" && i + 1 < args.Length) user = args[++i];
-            else if (args[i] == "--pos" && i + 1 < args.Length) vr = args[++i];
+            else if (args[i] == "--pos" && i + 1 < args.Length) pos = args[++i];
         }
 
         // These calls must run before the first form is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new OverlayTrayApp(user, vr));
+        Application.Run(new OverlayTrayApp(user, pos));
     }
 }
