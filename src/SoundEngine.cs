@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
@@ -13,18 +12,6 @@ using Microsoft.Win32;
 
 
 namespace SelreTo;
-
-/// <summary>
-/// Response envelope holding the list of recent unlocks.
-/// </summary>
-public class RecentUnlocksResponse
-{
-    /// <summary>
-    /// If the "unlocks" key is absent, the initializer leaves an empty list rather than null.
-    /// </summary>
-    [JsonPropertyName("unlocks")]
-    public List<UnlockItem> Unlocks { get; set; } = new();
-}
 
 /// <summary>
 /// Generates one signature tone per achievement rarity tier and plays
