@@ -1,13 +1,11 @@
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO.MemoryMappedFiles;
-using System.Net.Http.Json;
 using WinForms = System.Windows.Forms;
 using Microsoft.Win32;
 

@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Forms;
-using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
-using Microsoft.Win32;
-
 
 namespace SelreTo;
 
