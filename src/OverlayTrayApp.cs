@@ -104,7 +104,7 @@ internal sealed class OverlayTrayApp : ApplicationContext
                 using var g = Graphics.FromImage(canvas);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                g.Clear(Color.FromArgb(15, 23, 42)); // Slate 900 background
+                g.Clear(LayeredToastRenderer.Slate900);
                 g.DrawImage(bitmap, 4, 4, 24, 24);
                 return Icon.FromHandle(canvas.GetHicon());
             }
@@ -271,7 +271,7 @@ internal sealed class OverlayTrayApp : ApplicationContext
         form.MaximizeBox = false;
         form.MinimizeBox = false;
         form.ClientSize = new Size(380, 145);
-        form.BackColor = Color.FromArgb(15, 23, 42); // Slate 900
+        form.BackColor = LayeredToastRenderer.Slate900;
         form.ForeColor = Color.White;
 
         lbl.Text = "Enter your Dorberio.Social username (without @):";
@@ -287,8 +287,8 @@ internal sealed class OverlayTrayApp : ApplicationContext
         okBtn.Text = "Save & Connect";
         okBtn.DialogResult = WinForms.DialogResult.OK;
         okBtn.FlatStyle = WinForms.FlatStyle.Flat;
-        okBtn.BackColor = Color.FromArgb(56, 189, 248); // Sky 400
-        okBtn.ForeColor = Color.FromArgb(15, 23, 42);
+        okBtn.BackColor = LayeredToastRenderer.Sky400;
+        okBtn.ForeColor = LayeredToastRenderer.Slate900;
         okBtn.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
         okBtn.Location = new Point(230, 92);
         okBtn.Size = new Size(130, 32);
