@@ -257,7 +257,7 @@ internal sealed class OverlayTrayApp : ApplicationContext
         return menu;
     }
 
-    private static string PromptForUsername(string current, Icon winIcon)
+    private static string PromptForUsername(string? current, Icon winIcon)
     {
         using var form = new WinForms.Form();
         using var lbl = new WinForms.Label();
